@@ -15,8 +15,6 @@ using kg.Marketplace;
 
 namespace Valhalla_Server_Shop
 {
-    [BepInPlugin("org.bepinex.plugins.valhalla_server_shop", "Valhalla Server Shop", "1.5.0")]
-    [BepInDependency("org.bepinex.plugins.valhalla_patches", BepInDependency.DependencyFlags.HardDependency)]
     public partial class ValhallaServerShop : BaseUnityPlugin
     {
         /// <summary>
@@ -24,6 +22,26 @@ namespace Valhalla_Server_Shop
         /// bytes in &lt;key&gt;.sha256 under BepInEx/DiscordInventoryIcons. Each key is exported at
         /// most once per sprite instance, and each key is warned about at most once.
         /// </summary>
+        /// <summary>
+        /// One catalogue entry per skill of the Player prefab, keyed skill_&lt;SkillType&gt; as
+        /// TryActions and RaiseSkill take it, named through the two catalogue localizations, with
+        /// its icon exported under the same key.
+        /// </summary>
+        private static List<PrefabCatalogItem> GetSkillCatalog()
+        {
+            var skills = ZNetScene.instance?.GetPrefab("Player")?.GetComponent<Skills>()?.m_skills;
+            if (skills == null) return new List<PrefabCatalogItem>();
+            EnsureCatalogLocalizations();
+            return skills.Where(skill => skill != null).Select(skill =>
+            {
+                string key = "skill_" + skill.m_skill;
+                string rawName = "$skill_" + skill.m_skill.ToString().ToLowerInvariant();
+                string englishName = LocalizeCatalogName(_englishLocalization, rawName, skill.m_skill.ToString());
+                ExportSkillIcon(key, skill.m_icon);
+                return new PrefabCatalogItem { prefab = key, nameRu = LocalizeCatalogName(_russianLocalization, rawName, englishName), nameEn = englishName };
+            }).ToList();
+        }
+
         private static void ExportSkillIcon(string key, Sprite sprite)
         {
             if (sprite == null || sprite.texture == null) return;
@@ -176,6 +194,25 @@ namespace Valhalla_Server_Shop
         private static readonly string LogFilePath = Path.Combine(Paths.BepInExRootPath, "Wargm_server_log.txt");
         private static readonly string PrivateNpcLogFilePath = Path.Combine(Paths.BepInExRootPath, "PrivateNpc.log");
         private static readonly object LogWriteLock = new object();
+
+        /// <summary>
+        /// Appends one line to Wargm_server_log.txt, and a [PrivateNpc] line to PrivateNpc.log as
+        /// well. Listener threads and the game thread both write, so the files are written under
+        /// LogWriteLock. A log that cannot be written never fails the caller.
+        /// </summary>
+        private static void Write(string line)
+        {
+            lock (LogWriteLock)
+            {
+                try
+                {
+                    File.AppendAllText(LogFilePath, line + Environment.NewLine);
+                    if (line.Contains("[PrivateNpc]")) File.AppendAllText(PrivateNpcLogFilePath, line + Environment.NewLine);
+                }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
+            }
+        }
         private static readonly ConcurrentQueue<PendingShopAction> PendingShopActions = new ConcurrentQueue<PendingShopAction>();
         private static readonly ConcurrentQueue<PendingRosterRequest> PendingRosterRequests = new ConcurrentQueue<PendingRosterRequest>();
         private static readonly ConcurrentQueue<PendingEntitlementsRequest> PendingEntitlementsRequests = new ConcurrentQueue<PendingEntitlementsRequest>();
