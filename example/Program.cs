@@ -24,8 +24,11 @@ namespace ExampleHost
             var closed = false;
             new Thread(() =>
             {
-                string line;
-                while ((line = Console.ReadLine()) != null) host.Post(() => Command(host, line));
+                for (var line = Console.ReadLine(); line != null; line = Console.ReadLine())
+                {
+                    var command = line;
+                    host.Post(() => Command(host, command));
+                }
                 closed = true;
             }) { IsBackground = true }.Start();
             while (!Volatile.Read(ref closed))

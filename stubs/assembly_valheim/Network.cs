@@ -173,7 +173,7 @@ public class ZPackage
         var package = new ZPackage();
         foreach (var token in values)
         {
-            string value = token.Length > 2 && token[1] == ':' ? token.Substring(2) : throw new FormatException("Expected tag:value, got " + token);
+            string value = token.Length >= 2 && token[1] == ':' ? token.Substring(2) : throw new FormatException("Expected tag:value, got " + token);
             string[] parts = value.Split(',', ':');
             switch (token[0])
             {
@@ -187,7 +187,7 @@ public class ZPackage
                 default: throw new FormatException("Unknown tag in " + token);
             }
         }
-        return package;
+        return new ZPackage(package.GetArray()); // as it arrives: read from the start
     }
 
     public override string ToString()
