@@ -125,6 +125,7 @@ namespace Valhalla_Server_Shop.Tests
             Do(() => UnityEngine.Object.Destroy(Host.Plugin));
             _stopped = true;
             _gameThread.Join(2000);
+            Directory.Delete(Folder, true);
         }
 
         private sealed class Recorder : TextWriter
