@@ -99,6 +99,11 @@ namespace Valhalla_Server_Shop.Tests
             throw new TimeoutException("No such line; printed:\n" + string.Join("\n", _lines));
         }
 
+        /// <summary>The world's objects of a prefab, read from ZDOMan's table as the plug-in reads it.</summary>
+        public ZDO[] Objects(string prefab) => Call(() =>
+            ((System.Collections.Generic.Dictionary<ZDOID, ZDO>)typeof(ZDOMan).GetField("m_objectsByID", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(ZDOMan.instance)!)
+                .Values.Where(z => z.GetPrefab() == prefab.GetStableHashCode()).ToArray());
+
         public string Log => File.ReadAllText(Path.Combine(BepInEx, "Wargm_server_log.txt"));
 
         /// <summary>A private static member of the plug-in, for the rules the jobs rest on.</summary>
