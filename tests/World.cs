@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using ExampleHost;
 using Valhalla_Server_Shop;
@@ -103,6 +104,26 @@ namespace Valhalla_Server_Shop.Tests
         public ZDO[] Objects(string prefab) => Call(() =>
             ((System.Collections.Generic.Dictionary<ZDOID, ZDO>)typeof(ZDOMan).GetField("m_objectsByID", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(ZDOMan.instance)!)
                 .Values.Where(z => z.GetPrefab() == prefab.GetStableHashCode()).ToArray());
+
+        /// <summary>The player's client sends a private-NPC request (values as ZPackage.Parse takes them).</summary>
+        public bool Request(string steamId, params string[] values) => Call(() => Host.Request(steamId, values));
+
+        /// <summary>
+        /// A purchase sent by send, then played as the buyer's client does it: the countdown is
+        /// confirmed and the NPC placed at point. Gives the purchase's answer and the new NPC.
+        /// </summary>
+        public (string Answer, ZDOID Npc) BuyNpc(string steamId, Func<string> send, string point)
+        {
+            ClearOutput();
+            var answer = System.Threading.Tasks.Task.Run(send);
+            var start = WaitForLine(l => l.StartsWith("routed Valhalla PrivateNpc Placement Start -> " + steamId));
+            var token = Regex.Match(start, "\"s:([0-9a-f]{32})\"").Groups[1].Value;
+            Request(steamId, "i:4", "z:0:0", "s:PlacementTimerReceived", "s:token=" + token);
+            Request(steamId, "i:3", "z:0:0", "s:" + token, "v:" + point);
+            var placed = WaitForLine(l => l.StartsWith("routed Valhalla PrivateNpc Feedback -> " + steamId) && l.Contains("Личный NPC установлен."));
+            var id = Regex.Match(placed, "\"z:(\\d+):(\\d+)\"");
+            return (answer.Result, new ZDOID(long.Parse(id.Groups[1].Value), uint.Parse(id.Groups[2].Value)));
+        }
 
         public string Log => File.ReadAllText(Path.Combine(BepInEx, "Wargm_server_log.txt"));
 
