@@ -59,35 +59,30 @@ namespace Valhalla_Server_Shop.Tests
         }
 
         [Fact]
-        public void PlacementIsResentUntilConfirmedAndCancelledWhenThePlayerLeaves()
+        public async Task PlacementIsResentUntilConfirmedAndCancelledWhenThePlayerLeaves()
         {
             const string Olaf = "76561190000000051";
             _world.Do(() => _world.Host.Join(Olaf + ":Olaf:70000,0,0"));
+            var (answer, token) = _world.StartPurchase(Olaf, () => Delivery(Olaf, "valh_private_npc"));
             _world.ClearOutput();
-            var answer = Task.Run(() => Delivery(Olaf, "valh_private_npc"));
-            var start = _world.WaitForLine(l => l.StartsWith("routed Valhalla PrivateNpc Placement Start -> " + Olaf));
-            _world.WaitForLine(l => l.StartsWith("routed Valhalla PrivateNpc Placement Start -> " + Olaf) && !ReferenceEquals(l, start), 5);
-            Assert.Equal("Эта заявка на NPC принадлежит другому игроку.", Feedback(Ask(World.Alice, 3, ZDOID.None, "s:" + Token(start), "v:0,0,0")));
+            _world.WaitForLine(l => l.StartsWith("routed Valhalla PrivateNpc Placement Start -> " + Olaf), 5);
+            Assert.Equal("Эта заявка на NPC принадлежит другому игроку.", Feedback(Ask(World.Alice, 3, ZDOID.None, "s:" + token, "v:0,0,0")));
 
             _world.Do(() => _world.Host.Leave(Olaf));
-            Assert.Equal("NotDelivered", answer.Result);
+            Assert.Equal("NotDelivered", await answer);
             Assert.Contains("игрок отключился от сервера, игрок=Olaf", _world.Log);
         }
 
         [Fact]
-        public void UnplacedPurchaseExpiresAndAnswersFalse()
+        public async Task UnplacedPurchaseExpiresAndAnswersFalse()
         {
             const string Petra = "76561190000000052";
             _world.Do(() => _world.Host.Join(Petra + ":Petra:71000,0,0"));
-            _world.ClearOutput();
-            var answer = Task.Run(() => _world.Legacy(Petra + ",valh_private_npc,1,1"));
-            var start = _world.WaitForLine(l => l.StartsWith("routed Valhalla PrivateNpc Placement Start -> " + Petra));
-            _world.Request(Petra, "i:4", "z:0:0", "s:PlacementTimerReceived", "s:token=" + Token(start));
-            Assert.Equal("False", answer.Result);
+            var (answer, token) = _world.StartPurchase(Petra, () => _world.Legacy(Petra + ",valh_private_npc,1,1"));
+            _world.Request(Petra, "i:4", "z:0:0", "s:PlacementTimerReceived", "s:token=" + token);
+            Assert.Equal("False", await answer);
             Assert.Contains("Заявка на установку NPC устарела: игрок=Petra", _world.Log);
         }
-
-        private static string Token(string placementStart) => System.Text.RegularExpressions.Regex.Match(placementStart, "\"s:([0-9a-f]{32})\"").Groups[1].Value;
 
         private static string Feedback(string line) => System.Text.RegularExpressions.Regex.Match(line, "\"b:(?:true|false)\",\"s:(.*)\"\\]\\]$").Groups[1].Value;
 

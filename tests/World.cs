@@ -108,21 +108,27 @@ namespace Valhalla_Server_Shop.Tests
         /// <summary>The player's client sends a private-NPC request (values as ZPackage.Parse takes them).</summary>
         public bool Request(string steamId, params string[] values) => Call(() => Host.Request(steamId, values));
 
-        /// <summary>
-        /// A purchase sent by send, then played as the buyer's client does it: the countdown is
-        /// confirmed and the NPC placed at point. Gives the purchase's answer and the new NPC.
-        /// </summary>
-        public (string Answer, ZDOID Npc) BuyNpc(string steamId, Func<string> send, string point)
+        /// <summary>A purchase sent by send; gives its answer to come and the countdown's token sent to the buyer.</summary>
+        public (System.Threading.Tasks.Task<string> Answer, string Token) StartPurchase(string steamId, Func<string> send)
         {
             ClearOutput();
             var answer = System.Threading.Tasks.Task.Run(send);
             var start = WaitForLine(l => l.StartsWith("routed Valhalla PrivateNpc Placement Start -> " + steamId));
-            var token = Regex.Match(start, "\"s:([0-9a-f]{32})\"").Groups[1].Value;
+            return (answer, Regex.Match(start, "\"s:([0-9a-f]{32})\"").Groups[1].Value);
+        }
+
+        /// <summary>
+        /// A purchase played as the buyer's client does it: the countdown is confirmed and the NPC
+        /// placed at point. Gives the purchase's answer and the new NPC.
+        /// </summary>
+        public (string Answer, ZDOID Npc) BuyNpc(string steamId, Func<string> send, string point)
+        {
+            var (answer, token) = StartPurchase(steamId, send);
             Request(steamId, "i:4", "z:0:0", "s:PlacementTimerReceived", "s:token=" + token);
             Request(steamId, "i:3", "z:0:0", "s:" + token, "v:" + point);
             var placed = WaitForLine(l => l.StartsWith("routed Valhalla PrivateNpc Feedback -> " + steamId) && l.Contains("Личный NPC установлен."));
             var id = Regex.Match(placed, "\"z:(\\d+):(\\d+)\"");
-            return (answer.Result, new ZDOID(long.Parse(id.Groups[1].Value), uint.Parse(id.Groups[2].Value)));
+            return (answer.GetAwaiter().GetResult(), new ZDOID(long.Parse(id.Groups[1].Value), uint.Parse(id.Groups[2].Value)));
         }
 
         public string Log => File.ReadAllText(Path.Combine(BepInEx, "Wargm_server_log.txt"));

@@ -15,9 +15,9 @@ namespace Valhalla_Server_Shop
             return prefab.StartsWith("valh_", StringComparison.OrdinalIgnoreCase) ? prefab.Substring("valh_".Length) : prefab;
         }
 
-        private static ZDO FindCharacterZdo(string player, string action)
+        private static ZDO FindCharacterZdo(string player, string action, out ZNetPeer targetPeer)
         {
-            var targetPeer = FindPeer(player);
+            targetPeer = FindPeer(player);
             var zdo = targetPeer == null ? null : ZDOMan.instance?.GetZDO(targetPeer.m_characterID);
             if (zdo == null)
                 Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [{action}] Player {player} not found online");
@@ -34,7 +34,7 @@ namespace Valhalla_Server_Shop
             string name = StorePrefabName(prefab);
             var item = ObjectDB.instance?.m_items.FirstOrDefault(x => x != null && x.GetComponent<ItemDrop>() != null && string.Equals(x.name, name, StringComparison.OrdinalIgnoreCase));
             if (item == null) return false;
-            var character = FindCharacterZdo(player, "Give");
+            var character = FindCharacterZdo(player, "Give", out _);
             if (character == null) return false;
 
             int stackSize = Mathf.Max(1, item.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize);
@@ -57,7 +57,7 @@ namespace Valhalla_Server_Shop
         {
             var creature = ZNetScene.instance?.GetPrefab(StorePrefabName(prefab));
             if (creature == null || creature.GetComponent<Character>() == null) return false;
-            var character = FindCharacterZdo(player, "Spawn");
+            var character = FindCharacterZdo(player, "Spawn", out _);
             if (character == null) return false;
 
             for (int i = 0; i < count; i++)

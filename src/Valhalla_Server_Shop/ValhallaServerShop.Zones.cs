@@ -107,8 +107,7 @@ namespace Valhalla_Server_Shop
             if (!pref.StartsWith("valh_zone", StringComparison.OrdinalIgnoreCase) || pref.StartsWith("valh_zone_map", StringComparison.OrdinalIgnoreCase))
                 return false;
 
-            var targetPeer = FindPeer(player);
-            var zdo = FindCharacterZdo(player, "BuyZone");
+            var zdo = FindCharacterZdo(player, "BuyZone", out var targetPeer);
             if (zdo == null) return false;
 
             var ownerSteamId = targetPeer.m_socket.GetHostName();
