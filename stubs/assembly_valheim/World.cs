@@ -2,6 +2,7 @@
 // of their key, the ZDOMan object table, the prefab scene, ObjectDB, items, creatures, the
 // player's skills, localization read from localization.tsv, and the chat types.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -11,6 +12,9 @@ using UnityEngine;
 
 public static class StringExtensionMethods
 {
+    /// <summary>The texts hashed so far, so that printed ZDOs show their keys by name.</summary>
+    internal static readonly ConcurrentDictionary<int, string> Names = new ConcurrentDictionary<int, string>();
+
     /// <summary>FNV-1a over the UTF-16 code units: the same number on every run and machine.</summary>
     public static int GetStableHashCode(this string str)
     {
@@ -18,6 +22,7 @@ public static class StringExtensionMethods
         {
             uint hash = 2166136261;
             foreach (char c in str) hash = (hash ^ c) * 16777619;
+            Names[(int)hash] = str;
             return (int)hash;
         }
     }
@@ -61,7 +66,6 @@ public class ZDO
     private long _owner;
     private Quaternion _rotation = Quaternion.identity;
     private readonly Dictionary<int, object> _values = new Dictionary<int, object>();
-    private readonly Dictionary<int, string> _names = new Dictionary<int, string>();
 
     public bool Persistent { get; set; }
     public bool Distant { get; set; }
@@ -81,11 +85,11 @@ public class ZDO
     public void Set(int hash, string value) => _values[hash] = value;
     public void Set(int hash, bool value) => _values[hash] = value ? 1 : 0;
     public void Set(int hash, Vector3 value) => _values[hash] = value;
-    public void Set(string name, int value) => Set(Name(name), value);
-    public void Set(string name, float value) => Set(Name(name), value);
-    public void Set(string name, string value) => Set(Name(name), value);
-    public void Set(string name, bool value) => Set(Name(name), value);
-    public void Set(string name, Vector3 value) => Set(Name(name), value);
+    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
 
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
@@ -99,17 +103,10 @@ public class ZDO
 
     private T Get<T>(int hash, T defaultValue) => _values.TryGetValue(hash, out var v) && v is T t ? t : defaultValue;
 
-    private int Name(string name)
-    {
-        int hash = name.GetStableHashCode();
-        _names[hash] = name;
-        return hash;
-    }
-
     public override string ToString()
     {
         var prefab = ZNetScene.instance?.GetPrefab(_prefab)?.name ?? _prefab.ToString(CultureInfo.InvariantCulture);
-        var values = _values.Select(v => (_names.TryGetValue(v.Key, out var n) ? n : v.Key.ToString(CultureInfo.InvariantCulture)) + "=" + Convert.ToString(v.Value, CultureInfo.InvariantCulture));
+        var values = _values.Select(v => (StringExtensionMethods.Names.TryGetValue(v.Key, out var n) ? n : v.Key.ToString(CultureInfo.InvariantCulture)) + "=" + Convert.ToString(v.Value, CultureInfo.InvariantCulture));
         return m_uid + " " + prefab + " at " + m_position + " {" + string.Join(", ", values) + "}";
     }
 }
