@@ -53,6 +53,14 @@ namespace Valhalla_Server_Shop.Tests
             buyer = Join("76561190000000044", "Knut", 40000f, 0f);
             Ward(other, "Thorward", 40175f, 0f, 0f);
             Assert.Equal("True", BuyMapZone(buyer));
+
+            // Without WardIsLove a Thorward's range is 35.
+            buyer = Join("76561190000000040", "Orm", 45000f, 0f);
+            Ward(other, "Thorward", 45175f, 0f, 0f);
+            BepInEx.PluginInfo wardIsLove = null;
+            _world.Do(() => BepInEx.Bootstrap.Chainloader.PluginInfos.Remove("Azumatt.WardIsLove", out wardIsLove));
+            try { Assert.Equal("False", BuyMapZone(buyer)); }
+            finally { _world.Do(() => BepInEx.Bootstrap.Chainloader.PluginInfos["Azumatt.WardIsLove"] = wardIsLove); }
         }
 
         [Fact]

@@ -18,11 +18,6 @@ namespace Valhalla_Server_Shop
     public partial class ValhallaServerShop : BaseUnityPlugin
     {
         /// <summary>
-        /// Writes the sprite's pixels as &lt;key&gt;.png plus a lowercase hex SHA-256 of the PNG
-        /// bytes in &lt;key&gt;.sha256 under BepInEx/DiscordInventoryIcons. Each key is exported at
-        /// most once per sprite instance, and each key is warned about at most once.
-        /// </summary>
-        /// <summary>
         /// One catalogue entry per skill of the Player prefab, keyed skill_&lt;SkillType&gt; as
         /// TryActions and RaiseSkill take it, named through the two catalogue localizations, with
         /// its icon exported under the same key.
@@ -42,6 +37,11 @@ namespace Valhalla_Server_Shop
             }).ToList();
         }
 
+        /// <summary>
+        /// Writes the sprite's pixels as &lt;key&gt;.png plus a lowercase hex SHA-256 of the PNG
+        /// bytes in &lt;key&gt;.sha256 under BepInEx/DiscordInventoryIcons. Each key is exported at
+        /// most once per sprite instance, and each key is warned about at most once.
+        /// </summary>
         private static void ExportSkillIcon(string key, Sprite sprite)
         {
             if (sprite == null || sprite.texture == null) return;
