@@ -15,6 +15,10 @@ namespace kg.Marketplace
     public class MarketplacePlugin : BaseUnityPlugin
     {
         public static string ConfigsFolder => Path.Combine(Paths.ConfigPath, "Marketplace", "Configs");
+
+        /// <summary>A config file's lines, trimmed, without blank lines and # comments.</summary>
+        internal static IEnumerable<string> ConfigLines(string file) =>
+            File.ReadAllLines(file).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#"));
     }
 }
 
@@ -40,7 +44,7 @@ namespace Marketplace.Modules.TerritorySystem
                     if (!Directory.Exists(folder)) return data;
                     foreach (var file in Directory.GetFiles(folder, "*.cfg").OrderBy(f => f, StringComparer.Ordinal))
                     {
-                        var lines = File.ReadAllLines(file).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).ToList();
+                        var lines = kg.Marketplace.MarketplacePlugin.ConfigLines(file).ToList();
                         for (int i = 0; i + 2 < lines.Count; i++)
                         {
                             var header = Regex.Match(lines[i], @"^\[(.+)\]$");
@@ -95,7 +99,7 @@ namespace Marketplace.Modules.Dialogues
             foreach (var file in Directory.GetFiles(folder, "*.cfg", SearchOption.AllDirectories))
             {
                 List<string> section = null;
-                foreach (var line in File.ReadAllLines(file).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")))
+                foreach (var line in kg.Marketplace.MarketplacePlugin.ConfigLines(file))
                 {
                     var header = Regex.Match(line, @"^\[([^\]]+)\]$");
                     if (header.Success) Dialogues[header.Groups[1].Value.Replace(" ", "")] = section = new List<string>();
