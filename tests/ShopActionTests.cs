@@ -1,5 +1,8 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -111,6 +114,28 @@ namespace Valhalla_Server_Shop.Tests
             Assert.Equal("True", Deliver(7501, World.Bob, "valh_coins", 10));
             Assert.Equal(before + 1, _world.Objects("Coins").Length);
             Assert.Equal("False", Deliver(7502, World.Bob, "valh_dragon_egg", 1));
+
+            // A retry of a delivery whose second item failed does not give the first one again.
+            var partly = new JObject
+            {
+                ["Type"] = "delivery", ["ServerId"] = 1, ["DeliveryId"] = 7503, ["Player"] = World.Bob,
+                ["Items"] = new JArray(new JObject { ["Item"] = "Coins", ["Count"] = 3 }, new JObject { ["Item"] = "valh_dragon_egg", ["Count"] = 1 })
+            }.ToString();
+            Assert.Equal("False", _world.Store(partly));
+            Assert.Equal("False", _world.Store(partly));
+            Assert.Equal(before + 2, _world.Objects("Coins").Length);
+        }
+
+        [Fact]
+        public void AnActionTheGameThreadDidNotTakeInTimeIsNotDoneLater()
+        {
+            int before = _world.Objects("Stone").Length;
+            var stall = Task.Run(() => _world.Do(() => Thread.Sleep(TimeSpan.FromSeconds(112))));
+            Thread.Sleep(200);
+            Assert.Equal("False", Deliver(7701, World.Bob, "Stone", 1));
+            stall.Wait();
+            Thread.Sleep(200);
+            Assert.Equal(before, _world.Objects("Stone").Length);
         }
 
         [Fact]

@@ -229,6 +229,8 @@ namespace Valhalla_Server_Shop
         /// </summary>
         private static readonly ConcurrentDictionary<long, Lazy<bool>> ActiveDeliveries = new ConcurrentDictionary<long, Lazy<bool>>();
         private static readonly ConcurrentDictionary<long, bool> ConfirmedNonDeliveries = new ConcurrentDictionary<long, bool>();
+        /// <summary>How many of a delivery's items were carried out before one of them failed.</summary>
+        private static readonly ConcurrentDictionary<long, int> DeliveryProgress = new ConcurrentDictionary<long, int>();
 
         private class Items
         {
@@ -312,6 +314,8 @@ namespace Valhalla_Server_Shop
             public bool ShowMessage;
             public ActionResult Result;
             public ManualResetEventSlim Done = new ManualResetEventSlim(false);
+            /// <summary>As PendingReset.State: 0 waiting, 1 taken by the main thread, 2 abandoned.</summary>
+            public int State;
         }
 
         private sealed class PendingRosterRequest

@@ -166,6 +166,13 @@ namespace Valhalla_Server_Shop
             PendingShopActions.Enqueue(action);
             if (action.Done.Wait(TimeSpan.FromSeconds(ShopActionTimeoutSeconds)))
                 return action.Result;
+            // A timed-out action is abandoned only if the main thread has not taken it yet; one
+            // already running is waited for, so the result reported is the one it had.
+            if (Interlocked.CompareExchange(ref action.State, 2, 0) == 1)
+            {
+                action.Done.Wait();
+                return action.Result;
+            }
 
             Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [HandleClient] Timeout waiting shop action on main thread: player={player}, item={prefab}, count={count}");
             return new ActionResult { Player = player, Success = false, ShouldSendMessage = false, ActionType = "Timeout" };
@@ -176,6 +183,7 @@ namespace Valhalla_Server_Shop
             int processed = 0;
             while (processed++ < 100 && PendingShopActions.TryDequeue(out PendingShopAction action))
             {
+                if (Interlocked.CompareExchange(ref action.State, 1, 0) != 0) continue;
                 try
                 {
                     action.Result = TryActions(action.Player, action.Prefab, action.Count, action.ShowMessage);
@@ -391,8 +399,11 @@ namespace Valhalla_Server_Shop
                 if (CompletedDeliveries.Contains(request.DeliveryId)) return true;
             }
 
+            // A retry of a delivery that failed part way skips the items it already carried out.
+            int delivered = DeliveryProgress.TryGetValue(request.DeliveryId, out int progress) ? progress : 0, index = 0;
             foreach (var item in request.Items)
             {
+                if (index++ < delivered) continue;
                 if (item == null || string.IsNullOrWhiteSpace(item.Item) || item.Count <= 0 || item.Count > 100000) return false;
                 string actionItem = item.Item.Trim();
                 if (actionItem.Equals("valh_playerdelete", StringComparison.OrdinalIgnoreCase))
@@ -411,6 +422,7 @@ namespace Valhalla_Server_Shop
 
                 if (!TryActions(request.Player, actionItem, item.Count, showMessage: false).Success)
                     return false;
+                DeliveryProgress[request.DeliveryId] = index;
             }
 
             // Items are already delivered; a failed notification is only logged.
@@ -420,6 +432,7 @@ namespace Valhalla_Server_Shop
             lock (CompletedDeliveriesLock)
             {
                 CompletedDeliveries.Add(request.DeliveryId);
+                DeliveryProgress.TryRemove(request.DeliveryId, out _);
                 if (CompletedDeliveries.Count > 10000)
                     CompletedDeliveries.Remove(CompletedDeliveries.Min());
             }
@@ -585,7 +598,14 @@ namespace Valhalla_Server_Shop
             {
                 while (true)
                 {
-                    TcpClient client = await activeListener.AcceptTcpClientAsync().ConfigureAwait(false);
+                    TcpClient client;
+                    // A failed accept while the listener still listens is logged and the loop goes on.
+                    try { client = await activeListener.AcceptTcpClientAsync().ConfigureAwait(false); }
+                    catch (SocketException ex) when (activeListener.Server.IsBound)
+                    {
+                        Write($"{DateTime.Now} [VSS] Error accepting {listenerName} connection: {ex.Message}");
+                        continue;
+                    }
                     HandleClient(client, allowTypedRequests, listenerName);
                 }
             }
