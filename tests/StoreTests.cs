@@ -1,3 +1,8 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -17,6 +22,15 @@ namespace Valhalla_Server_Shop.Tests
             Assert.Equal(1L, (long)identity["StoreServerId"]);
             Assert.Equal("1.5.0", (string)identity["version"]);
             Assert.True((bool)identity["supportsSpecializedMerchantShop"]);
+
+            // A request that comes in two segments is read whole.
+            using var client = new TcpClient();
+            client.Connect(IPAddress.Loopback, _world.StorePort);
+            var stream = client.GetStream();
+            stream.Write(Encoding.UTF8.GetBytes("{\"Type\":"));
+            Thread.Sleep(300);
+            stream.Write(Encoding.UTF8.GetBytes("\"identity\"}"));
+            Assert.True((bool)JObject.Parse(new StreamReader(stream).ReadToEnd())["ok"]);
         }
 
         [Fact]

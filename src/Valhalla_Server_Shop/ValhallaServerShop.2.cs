@@ -27,6 +27,11 @@ namespace Valhalla_Server_Shop
                     {
                         return;
                     }
+                    // A request may come in several segments; JSON is read on until its brackets close.
+                    int more;
+                    while (bytesRead < buffer.Length && IsIncompleteJson(Encoding.UTF8.GetString(buffer, 0, bytesRead)) &&
+                           (more = await stream.ReadAsync(buffer, bytesRead, buffer.Length - bytesRead).ConfigureAwait(false)) > 0)
+                        bytesRead += more;
 
                     var data = Encoding.UTF8.GetString(buffer, 0, bytesRead);
                     var isPlayersRequest = false;
@@ -299,6 +304,23 @@ namespace Valhalla_Server_Shop
             {
                 client.Close();
             }
+        }
+
+        private static bool IsIncompleteJson(string data)
+        {
+            string text = data.TrimStart();
+            if (!text.StartsWith("{") && !text.StartsWith("[")) return false;
+            int depth = 0;
+            bool inString = false, escaped = false;
+            foreach (char c in text)
+            {
+                if (escaped) escaped = false;
+                else if (inString) { if (c == '\\') escaped = true; else if (c == '"') inString = false; }
+                else if (c == '"') inString = true;
+                else if (c == '{' || c == '[') depth++;
+                else if (c == '}' || c == ']') depth--;
+            }
+            return inString || depth > 0;
         }
 
         public void OnDestroy()
@@ -649,6 +671,7 @@ namespace Valhalla_Server_Shop
         {
             Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [BuyZoneMap] Ward check failed: {ex.Message}");
             Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [BuyZoneMap] Stack trace: {ex.StackTrace}");
+            return false;
         }
 
         // CHECK TERRITORY SYSTEM distance (other zones + backpacks) — sample center and edges for full zone coverage
