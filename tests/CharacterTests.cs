@@ -73,10 +73,12 @@ namespace Valhalla_Server_Shop.Tests
         {
             SaveCharacter(Carl, "Carl");
             File.WriteAllText(Path.Combine(Saves, "Steam_123_Short.fch"), "not a SteamID64");
+            File.WriteAllText(Path.Combine(Saves, "Steam_76561190000000008_Empty.fch"), "");
             if (Directory.Exists(Archive)) Directory.Delete(Archive, true);
             var before = JObject.Parse(_world.Store("{\"Type\":\"characters\",\"ServerId\":1}"));
             Assert.False((bool)before["Item1"]);
-            Assert.DoesNotContain(before["Item2"], c => (string)c["name"] == "Short");
+            Assert.DoesNotContain(before["Item2"], c => (string)c["name"] == "Short" || (string)c["name"] == "Empty");
+            Assert.Contains(before["Item2"], c => (string)c["name"] == "Carl");
 
             Directory.CreateDirectory(Archive);
             var after = JObject.Parse(_world.Store("{\"Type\":\"characters\",\"ServerId\":1}"));

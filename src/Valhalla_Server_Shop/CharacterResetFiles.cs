@@ -72,8 +72,11 @@ namespace Valhalla_Server_Shop
                 if (file.Length <= 28 || !file.StartsWith("Steam_", StringComparison.Ordinal)) return null;
                 var steam = file.Substring(6, 17);
                 if (!Owner(steam) || file[23] != '_') return null;
+                // A save that cannot be hashed (empty, too large, behind a link) is left out of the
+                // list alone, so the other players' saves are still listed.
+                string fingerprint; try { fingerprint = Fingerprint(file, FileHash(path), FileHash(path + ".old")); } catch (IOException) { return null; }
                 // The key is the hash of the file name, so a different name gives a different key.
-                return new Character { steamId = steam, key = HashText(file), name = file.Substring(24, file.Length - 28), fingerprint = Fingerprint(file, FileHash(path), FileHash(path + ".old")) };
+                return new Character { steamId = steam, key = HashText(file), name = file.Substring(24, file.Length - 28), fingerprint = fingerprint };
             }).Where(x => x != null).ToArray();
         }
 
@@ -116,6 +119,8 @@ namespace Valhalla_Server_Shop
                 // Single throws if no file name, or more than one, hashes to the key.
                 var file = Directory.EnumerateFiles(root, "Steam_" + owner + "_*.fch").Select(Path.GetFileName).Single(x => HashText(x) == key);
                 receipt = new Receipt { deliveryId = deliveryId, owner = owner, key = key, fingerprint = fingerprint, file = file, currentHash = FileHash(Path.Combine(root, file)), oldHash = FileHash(Path.Combine(root, file) + ".old") };
+                // A save written since the listing above is refused before its receipt is kept.
+                if (Fingerprint(receipt.file, receipt.currentHash, receipt.oldHash) != fingerprint) throw new IOException("Character changed or is not owned by the buyer. Refresh selection.");
                 // The receipt is saved before any move so a crash can be resumed.
                 WriteReceipt(receiptPath, receipt);
             }
