@@ -127,13 +127,13 @@ namespace Valhalla_Server_Shop.Tests
         }
 
         [Fact]
-        public void AnActionTheGameThreadDidNotTakeInTimeIsNotDoneLater()
+        public async Task AnActionTheGameThreadDidNotTakeInTimeIsNotDoneLater()
         {
             int before = _world.Objects("Stone").Length;
             var stall = Task.Run(() => _world.Do(() => Thread.Sleep(TimeSpan.FromSeconds(112))));
             Thread.Sleep(200);
             Assert.Equal("False", Deliver(7701, World.Bob, "Stone", 1));
-            stall.Wait();
+            await stall;
             Thread.Sleep(200);
             Assert.Equal(before, _world.Objects("Stone").Length);
         }
