@@ -108,9 +108,9 @@ namespace Valhalla_Server_Shop
         {
             var request = new PendingCharacters();
             CharacterRequests.Enqueue(request);
-            // The Response is typed as object because its two shapes differ: q<bool, Character[]>
-            // on success and q<bool, object[]> on failure or timeout.
-            return request.Done.Wait(TimeSpan.FromSeconds(10)) ? request.Response : new q<bool, object[]>(false, Array.Empty<object>());
+            // The Response is typed as object because its two shapes differ: Tuple<bool, Character[]>
+            // on success and Tuple<bool, object[]> on failure or timeout.
+            return request.Done.Wait(TimeSpan.FromSeconds(10)) ? request.Response : new Tuple<bool, object[]>(false, Array.Empty<object>());
         }
         /// <summary>
         /// Must run on the main thread. Resets are drained before catalog requests, so a catalog
@@ -135,14 +135,14 @@ namespace Valhalla_Server_Shop
                 {
                     // The bool reports whether the archive folder already exists. It is not a
                     // success flag.
-                    request.Response = new q<bool, CharacterResetFiles.Character[]>(Directory.Exists(CharacterArchive), CharacterResetFiles.List(CharacterRoot));
+                    request.Response = new Tuple<bool, CharacterResetFiles.Character[]>(Directory.Exists(CharacterArchive), CharacterResetFiles.List(CharacterRoot));
                 }
                 catch (Exception ex)
                 {
                     Write("[CharacterReset] Catalog unavailable: " + ex.Message);
                     // On failure the response is still set and Done is still signalled, so the
                     // caller gets a quick false instead of waiting out its 10 s timeout.
-                    request.Response = new q<bool, object[]>(false, Array.Empty<object>());
+                    request.Response = new Tuple<bool, object[]>(false, Array.Empty<object>());
                 }
                 finally { request.Done.Set(); }
             }
