@@ -30,7 +30,7 @@ public partial class ValhallaServerShop : BaseUnityPlugin
                 clamped = true;
                 requested = playerPosition + Vector3.forward * 2f;
             }
-            float num = Mathf.Max(2f, _maxPlacementDistance?.Value ?? 12f);
+            float num = Mathf.Max(2f, _maxPlacementDistance?.Value ?? DefaultMaxPlacementDistance);
             Vector3 val = requested - playerPosition;
             if (val.magnitude > num)
             {

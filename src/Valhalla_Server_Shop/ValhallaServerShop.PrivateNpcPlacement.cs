@@ -167,7 +167,7 @@ namespace Valhalla_Server_Shop
                 // then gets the full placement time plus five seconds of slack for the position to
                 // arrive. With 30 placement seconds, the request expires 35 seconds after
                 // confirmation.
-                placement.ExpiresAtUtc = DateTime.UtcNow.AddSeconds(placement.PlacementSeconds + 5);
+                placement.ExpiresAtUtc = DateTime.UtcNow.AddSeconds(placement.PlacementSeconds + PlacementCompletionGraceSeconds);
                 Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Клиент получил таймер установки: игрок={GetSenderPlayerLabel(sender)}, steamid={GetSenderUserId(sender)}, заявка={token}, попытокОтправки={placement.PlacementStartSendCount}");
             }
 
@@ -805,7 +805,7 @@ namespace Valhalla_Server_Shop
                 {
                     // Text that cannot be parsed falls back to the configured default scale, which
                     // is returned without clamping.
-                    return _defaultScale?.Value ?? 1f;
+                    return _defaultScale?.Value ?? DefaultScale;
                 }
 
                 return ClampScale(scale);
@@ -879,7 +879,7 @@ namespace Valhalla_Server_Shop
                     // confirms it. Each resend goes only to a peer whose character object exists,
                     // so the client has something to aim with.
                     if (placement.PlacementStartConfirmed ||
-                        (now - placement.LastPlacementStartSentUtc).TotalSeconds < 2)
+                        (now - placement.LastPlacementStartSentUtc).TotalSeconds < PlacementStartRetrySeconds)
                     {
                         continue;
                     }

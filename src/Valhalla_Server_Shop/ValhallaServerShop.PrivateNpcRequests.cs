@@ -113,7 +113,7 @@ namespace Valhalla_Server_Shop
                 string profile = GetOption(options, "profile", _defaultProfile?.Value ?? DefaultProfile).ToLowerInvariant();
                 string model = ValidateModel(GetOption(options, "model", _defaultModel?.Value ?? DefaultModel));
                 string name = SanitizeName(GetOption(options, "name", _defaultName?.Value ?? DefaultName));
-                float scale = ClampScale(GetOptionFloat(options, "scale", _defaultScale?.Value ?? 1f));
+                float scale = ClampScale(GetOptionFloat(options, "scale", _defaultScale?.Value ?? DefaultScale));
                 string password = NormalizePassword(GetOption(options, "password", _defaultPassword?.Value ?? DefaultPassword));
                 string token = Guid.NewGuid().ToString("N");
                 string dialogueBaseUid = CreateDialogueBaseUid(peer.m_playerName);
@@ -136,7 +136,7 @@ namespace Valhalla_Server_Shop
                     Scale = scale,
                     Password = password,
                     ExpiresAtUtc = now.AddSeconds(PlacementStartDeliveryTimeoutSeconds),
-                    WaitUntilUtc = now.AddSeconds(PlacementStartDeliveryTimeoutSeconds + seconds + 5),
+                    WaitUntilUtc = now.AddSeconds(PlacementStartDeliveryTimeoutSeconds + seconds + PlacementCompletionGraceSeconds),
                     PlacementSeconds = seconds
                 };
 
@@ -163,7 +163,7 @@ namespace Valhalla_Server_Shop
             {
                 // Waits until WaitUntilUtc plus 3 seconds of slack, never less than 5 seconds.
                 // Example: 40 seconds left gives 43; a deadline already passed gives 5.
-                return TimeSpan.FromSeconds(Math.Max(5d, (placement.WaitUntilUtc - DateTime.UtcNow).TotalSeconds + 3d));
+                return TimeSpan.FromSeconds(Math.Max(5d, (placement.WaitUntilUtc - DateTime.UtcNow).TotalSeconds + PlacementWaitSignalGraceSeconds));
             }
 
             private static ZDO CreatePrivateNpcZdo(Vector3 position, Vector3 lookAtPosition)
@@ -206,9 +206,9 @@ namespace Valhalla_Server_Shop
 
             private static void ApplyMainSettings(ZDO npc, string name, string profile, string dialogue, string model, float scale)
             {
-                // Marketplace type 8 is written as the starting type; callers that must keep an
-                // existing type set it again afterwards.
-                npc.Set("KGmarketNPC", 8);
+                // The Marketplace buffer type is written as the starting type; callers that must
+                // keep an existing type set it again afterwards.
+                npc.Set("KGmarketNPC", MarketplaceNpcTypeBuffer);
                 npc.Set("KGnpcProfile", string.IsNullOrWhiteSpace(profile) ? DefaultProfile : profile);
                 npc.Set("KGnpcDialogue", SanitizeDialogueUid(dialogue).ToLowerInvariant());
                 npc.Set(KeyEmptyName, string.IsNullOrWhiteSpace(name));
@@ -378,7 +378,7 @@ namespace Valhalla_Server_Shop
 
                 // The stored type is clamped into 0..MarketplaceNpcTypeMax before being sent, in
                 // case it is out of range.
-                int type = Mathf.Clamp(npc.GetInt("KGmarketNPC", 8), 0, MarketplaceNpcTypeMax);
+                int type = Mathf.Clamp(npc.GetInt("KGmarketNPC", MarketplaceNpcTypeBuffer), 0, MarketplaceNpcTypeMax);
                 string greeting = ReadDialogueGreeting(npc);
                 SendPresentation(sender, npc.m_uid, type, greeting);
             }
@@ -573,7 +573,7 @@ namespace Valhalla_Server_Shop
                 Vector3 direction = package.ReadVector3();
                 // Step sizes are clamped: horizontal 0.05..2, vertical 0.05..1, whatever the
                 // configuration says.
-                float step = Mathf.Clamp(_moveStep?.Value ?? 0.5f, 0.05f, 2f);
+                float step = Mathf.Clamp(_moveStep?.Value ?? DefaultMoveStep, 0.05f, 2f);
                 float verticalStep = Mathf.Clamp(_verticalMoveStep?.Value ?? DefaultVerticalMoveStep, 0.05f, 1f);
                 Vector3 horizontal = new Vector3(direction.x, 0f, direction.z);
                 // Horizontal input longer than 1 is scaled down to length 1, so one request moves
@@ -649,10 +649,10 @@ namespace Valhalla_Server_Shop
                     return;
                 }
 
-                // Read before ApplyMainSettings overwrites the type with 8, so a relinked private
-                // NPC keeps its existing type.
+                // Read before ApplyMainSettings overwrites the type with the buffer type, so a
+                // relinked private NPC keeps its existing type.
                 bool wasPrivateNpc = npc.GetBool(KeyIsPrivateNpc);
-                int npcType = Mathf.Clamp(npc.GetInt("KGmarketNPC", 8), 0, MarketplaceNpcTypeMax);
+                int npcType = Mathf.Clamp(npc.GetInt("KGmarketNPC", MarketplaceNpcTypeBuffer), 0, MarketplaceNpcTypeMax);
 
                 // Fields are read in the client's order: owner, dialogue UID, password, name,
                 // model, scale, profile, dialogue file.

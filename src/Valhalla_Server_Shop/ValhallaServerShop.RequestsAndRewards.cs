@@ -481,8 +481,7 @@ namespace Valhalla_Server_Shop
     private static bool AddOrUpdatePlayerTag(string steamId)
     {
         var pathFound = (BepInEx.Paths.ConfigPath) + Path.DirectorySeparatorChar + "Marketplace" + Path.DirectorySeparatorChar + "PlayerTags" + Path.DirectorySeparatorChar + "PlayerTags.cfg";
-        const string tag = "<color=#00ffff>💕";
-        var line = steamId + " : " + tag;
+        var line = steamId + " : " + VipPlayerTag;
 
         try
         {

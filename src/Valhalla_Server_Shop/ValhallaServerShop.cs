@@ -15,7 +15,7 @@ using UnityEngine;
 
 namespace Valhalla_Server_Shop
 {
-    [BepInPlugin("org.bepinex.plugins.valhalla_server_shop", "Valhalla Server Shop", "1.5.0")]
+    [BepInPlugin(ModGUID, ModName, ModVersion)]
     [BepInDependency("org.bepinex.plugins.valhalla_patches")]
     public partial class ValhallaServerShop : BaseUnityPlugin
     {
