@@ -30,11 +30,11 @@ public partial class ValhallaServerShop : BaseUnityPlugin
                 clamped = true;
                 requested = playerPosition + Vector3.forward * 2f;
             }
-            float num = Mathf.Max(2f, _maxPlacementDistance?.Value ?? DefaultMaxPlacementDistance);
-            Vector3 val = requested - playerPosition;
-            if (val.magnitude > num)
+            float maxDistance = Mathf.Max(2f, _maxPlacementDistance?.Value ?? DefaultMaxPlacementDistance);
+            Vector3 offset = requested - playerPosition;
+            if (offset.magnitude > maxDistance)
             {
-                requested = playerPosition + val.normalized * num;
+                requested = playerPosition + offset.normalized * maxDistance;
                 clamped = true;
             }
             return requested;
@@ -55,7 +55,7 @@ public partial class ValhallaServerShop : BaseUnityPlugin
         {
             Directory.CreateDirectory(GetGeneratedDialogueFolder());
             string generatedDialogueFilePath = GetGeneratedDialogueFilePath(placement.DialogueFileBaseUid);
-            string text = BuildGeneratedDialogue(placement);
+            string dialogue = BuildGeneratedDialogue(placement);
             // Several NPCs of the same player share one file keyed by the base uid, so a later
             // NPC's sections are appended after a blank-line gap instead of overwriting the
             // earlier ones.
@@ -63,11 +63,11 @@ public partial class ValhallaServerShop : BaseUnityPlugin
             {
                 // UTF-8 without a byte order mark, so the first section header is not preceded by
                 // invisible bytes.
-                File.AppendAllText(generatedDialogueFilePath, "\n\n" + text, new UTF8Encoding(false));
+                File.AppendAllText(generatedDialogueFilePath, "\n\n" + dialogue, new UTF8Encoding(false));
             }
             else
             {
-                File.WriteAllText(generatedDialogueFilePath, text, new UTF8Encoding(false));
+                File.WriteAllText(generatedDialogueFilePath, dialogue, new UTF8Encoding(false));
             }
             Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Файл диалога записан: uid={placement.DialogueUid}, файл={generatedDialogueFilePath}");
             return generatedDialogueFilePath;
@@ -75,70 +75,70 @@ public partial class ValhallaServerShop : BaseUnityPlugin
 
         private static string BuildGeneratedDialogue(PendingPlacement placement)
         {
-            string text = SanitizeDialogueUid(placement.DialogueUid);
-            string text2 = text + "_access";
-            string text3 = text + "_noaccess";
+            string uid = SanitizeDialogueUid(placement.DialogueUid);
+            string accessUid = uid + "_access";
+            string noAccessUid = uid + "_noaccess";
             // The access flag key is derived from the player name, not the NPC uid, so every NPC
             // of the same player in the generated files checks the same flag; the uid is used only
             // when the name sanitizes to empty.
-            string text4 = CreateCustomValueKey(placement.PlayerName, text);
-            string text5 = SanitizeDialogueCommandValue(placement.Password);
-            string text6 = SanitizeDialogueText(placement.PlayerName);
-            string text7 = SanitizeDialogueText(placement.Name);
+            string customKey = CreateCustomValueKey(placement.PlayerName, uid);
+            string password = SanitizeDialogueCommandValue(placement.Password);
+            string playerName = SanitizeDialogueText(placement.PlayerName);
+            string npcName = SanitizeDialogueText(placement.Name);
             Vector3 zonePosition;
-            bool num = ValhallaServerShop.TryGetPrivateZonePosition(placement.OwnerId, out zonePosition);
+            bool hasZone = ValhallaServerShop.TryGetPrivateZonePosition(placement.OwnerId, out zonePosition);
             // With a known private zone, the main menu gets a transition to a teleport submenu;
             // otherwise it gets the plain city teleport, and the zone section is empty.
-            string text8 = ((!num) ? GetDefaultCityTeleportOption(text4) : BuildZoneTransitionOption(text, text4));
-            string text9 = (num ? BuildZoneTeleportSection(text, text4, zonePosition, GetDefaultCityTeleportOption(text4)) : "");
+            string travelOption = hasZone ? BuildZoneTransitionOption(uid, customKey) : GetDefaultCityTeleportOption(customKey);
+            string zoneSection = hasZone ? BuildZoneTeleportSection(uid, customKey, zonePosition, GetDefaultCityTeleportOption(customKey)) : "";
             // Placeholders are replaced in sequence; values themselves containing "{{...}}" text
             // could be expanded by a later replacement. Owner, profile and model are inserted
             // without the pipe and newline filtering that names receive.
-            string text10 = LoadDialogueTemplate().Replace("{{uid}}", text).Replace("{{access_uid}}", text2)
-                .Replace("{{noaccess_uid}}", text3)
-                .Replace("{{custom_key}}", text4)
-                .Replace("{{password}}", text5)
+            string dialogue = LoadDialogueTemplate().Replace("{{uid}}", uid).Replace("{{access_uid}}", accessUid)
+                .Replace("{{noaccess_uid}}", noAccessUid)
+                .Replace("{{custom_key}}", customKey)
+                .Replace("{{password}}", password)
                 .Replace("{{owner}}", placement.OwnerId ?? "")
-                .Replace("{{player_name}}", text6)
-                .Replace("{{npc_name}}", text7)
+                .Replace("{{player_name}}", playerName)
+                .Replace("{{npc_name}}", npcName)
                 .Replace("{{profile}}", placement.Profile ?? "")
                 .Replace("{{model}}", placement.Model ?? "")
                 .Replace("{{scale}}", placement.Scale.ToString("0.##", CultureInfo.InvariantCulture))
-                .Replace("{{travel_option}}", text8)
-                .Replace("{{private_zone_section}}", text9)
+                .Replace("{{travel_option}}", travelOption)
+                .Replace("{{private_zone_section}}", zoneSection)
                 .Replace("{{generated_at}}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-            if (!num)
+            if (!hasZone)
             {
-                return text10;
+                return dialogue;
             }
             // Runs after substitution so a template that lacks the travel placeholders still gets
             // the zone transition and submenu.
-            return EnsureZoneTeleportInDialogue(text10, text, zonePosition);
+            return EnsureZoneTeleportInDialogue(dialogue, uid, zonePosition);
         }
 
         public static void ApplyZoneTeleportToOwnedNpcs(string ownerId, Vector3 zonePosition)
         {
-            string text = NormalizeOwnerId(ownerId);
-            if (string.IsNullOrWhiteSpace(text) || ZDOMan.instance == null)
+            string owner = NormalizeOwnerId(ownerId);
+            if (string.IsNullOrWhiteSpace(owner) || ZDOMan.instance == null)
             {
                 return;
             }
-            int num = 0;
-            foreach (ZDO item in EnumeratePrivateNpcZdos())
+            int updated = 0;
+            foreach (ZDO npc in EnumeratePrivateNpcZdos())
             {
                 // The owner field can list several ids, and membership is checked against the
                 // normalized id.
-                if (OwnerListContains(item.GetString("ValhallaPrivateNpcOwner", ""), text) && UpdateNpcZoneTeleport(item, zonePosition))
+                if (OwnerListContains(npc.GetString(KeyOwner, ""), owner) && UpdateNpcZoneTeleport(npc, zonePosition))
                 {
-                    num++;
+                    updated++;
                 }
             }
-            if (num > 0)
+            if (updated > 0)
             {
                 // Marketplace is reloaded once after all files are written, not once per NPC.
                 ReloadMarketplaceDialogues();
             }
-            Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Телепорт в приватную зону применён: steamid={text}, позиция={zonePosition}, обновленоNPC={num}");
+            Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Телепорт в приватную зону применён: steamid={owner}, позиция={zonePosition}, обновленоNPC={updated}");
         }
 
         private static void ApplyExistingZoneTeleport(ZDO npc)
@@ -147,9 +147,9 @@ public partial class ValhallaServerShop : BaseUnityPlugin
             {
                 return;
             }
-            foreach (string item in SplitOwnerIds(npc.GetString("ValhallaPrivateNpcOwner", "")))
+            foreach (string owner in SplitOwnerIds(npc.GetString(KeyOwner, "")))
             {
-                if (ValhallaServerShop.TryGetPrivateZonePosition(item, out var position))
+                if (ValhallaServerShop.TryGetPrivateZonePosition(owner, out var position))
                 {
                     if (UpdateNpcZoneTeleport(npc, position))
                     {
@@ -166,18 +166,18 @@ public partial class ValhallaServerShop : BaseUnityPlugin
         {
             // The object table is read by reflection from a non-public field; if the field name or
             // type differs, nothing is enumerated and a log line is written.
-            if (!(typeof(ZDOMan).GetField("m_objectsByID", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(ZDOMan.instance) is Dictionary<ZDOID, ZDO> dictionary))
+            if (!(typeof(ZDOMan).GetField("m_objectsByID", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(ZDOMan.instance) is Dictionary<ZDOID, ZDO> objectsById))
             {
                 Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Не удалось получить список ZDO для обновления телепорта");
                 yield break;
             }
             // The values are copied to a list so the iterator is not broken when the game adds or
             // removes objects while callers are still yielding.
-            foreach (ZDO item in dictionary.Values.ToList())
+            foreach (ZDO zdo in objectsById.Values.ToList())
             {
-                if (item != null && item.GetBool("ValhallaPrivateNpc", false))
+                if (zdo != null && zdo.GetBool(KeyIsPrivateNpc, false))
                 {
-                    yield return item;
+                    yield return zdo;
                 }
             }
         }
@@ -186,32 +186,32 @@ public partial class ValhallaServerShop : BaseUnityPlugin
         {
             // The dedicated uid key takes precedence, with the Marketplace dialogue key as
             // fallback.
-            string text = SanitizeDialogueUid(npc.GetString("ValhallaPrivateNpcDialogueUid", npc.GetString("KGnpcDialogue", "")));
-            string filePath = ResolveDialogueFilePath(npc.GetString("ValhallaPrivateNpcDialogueFile", ""), text);
-            if (string.IsNullOrWhiteSpace(text) || string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
+            string uid = SanitizeDialogueUid(npc.GetString(KeyDialogueUid, npc.GetString("KGnpcDialogue", "")));
+            string filePath = ResolveDialogueFilePath(npc.GetString(KeyDialogueFile, ""), uid);
+            if (string.IsNullOrWhiteSpace(uid) || string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
             {
-                Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Не удалось добавить телепорт: npc={npc?.m_uid}, uid={text}, файл={filePath}");
+                Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Не удалось добавить телепорт: npc={npc?.m_uid}, uid={uid}, файл={filePath}");
                 return false;
             }
             try
             {
-                string text2 = File.ReadAllText(filePath);
-                string text3 = EnsureZoneTeleportInDialogue(text2, text, zonePosition);
-                if (text3 == text2)
+                string content = File.ReadAllText(filePath);
+                string updated = EnsureZoneTeleportInDialogue(content, uid, zonePosition);
+                if (updated == content)
                 {
                     return false;
                 }
-                File.WriteAllText(filePath, text3, new UTF8Encoding(false));
+                File.WriteAllText(filePath, updated, new UTF8Encoding(false));
                 // The resolved path is stored back so later lookups find the file directly, and
                 // the object is resent so clients get the update.
-                npc.Set("ValhallaPrivateNpcDialogueFile", filePath);
+                npc.Set(KeyDialogueFile, filePath);
                 ZDOMan.instance?.ForceSendZDO(npc.m_uid);
-                Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Диалог NPC дополнен телепортом: npc={npc.m_uid}, uid={text}, файл={filePath}, позиция={zonePosition}");
+                Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Диалог NPC дополнен телепортом: npc={npc.m_uid}, uid={uid}, файл={filePath}, позиция={zonePosition}");
                 return true;
             }
             catch (Exception ex)
             {
-                Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Ошибка обновления телепорта: npc={npc.m_uid}, uid={text}, файл={filePath}, ошибка={ex.Message}");
+                Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Ошибка обновления телепорта: npc={npc.m_uid}, uid={uid}, файл={filePath}, ошибка={ex.Message}");
                 return false;
             }
         }
@@ -237,65 +237,65 @@ public partial class ValhallaServerShop : BaseUnityPlugin
             {
                 return content;
             }
-            string text = match.Value;
-            string text2 = ReadDialogueCustomKey(text, uid);
-            string text3 = uid + "_teleport";
+            string section = match.Value;
+            string customKey = ReadDialogueCustomKey(section, uid);
+            string teleportUid = uid + "_teleport";
             // Matches an option line inside the main section that already transitions to
             // "uid_teleport", followed by a pipe or end of line; if found, the main section is
             // left untouched so repeated runs do not add a second transition.
-            string pattern2 = "(?im)^Text:.*?\\|[^\\r\\n]*Transition:\\s*" + Regex.Escape(text3) + "(?:\\s*\\||\\s*$)[^\\r\\n]*$";
-            Match match2 = Regex.Match(text, pattern2);
-            string text4 = GetDefaultCityTeleportOption(text2);
-            if (!match2.Success)
+            string transitionPattern = "(?im)^Text:.*?\\|[^\\r\\n]*Transition:\\s*" + Regex.Escape(teleportUid) + "(?:\\s*\\||\\s*$)[^\\r\\n]*$";
+            Match transitionMatch = Regex.Match(section, transitionPattern);
+            string cityOption = GetDefaultCityTeleportOption(customKey);
+            if (!transitionMatch.Success)
             {
                 // An existing option whose text contains "город" and which runs a Teleport command
                 // is treated as the city option: it is moved into the teleport submenu (kept
-                // verbatim in text4) and replaced in place by the transition, so custom city
+                // verbatim in cityOption) and replaced in place by the transition, so custom city
                 // coordinates survive.
-                Match match3 = Regex.Match(text, "(?im)^Text:\\s*.*город.*\\|[^\\r\\n]*Command:\\s*Teleport[^\\r\\n]*$");
-                if (match3.Success)
+                Match cityMatch = Regex.Match(section, "(?im)^Text:\\s*.*город.*\\|[^\\r\\n]*Command:\\s*Teleport[^\\r\\n]*$");
+                if (cityMatch.Success)
                 {
-                    text4 = match3.Value.Trim();
-                    text = text.Remove(match3.Index, match3.Length).Insert(match3.Index, BuildZoneTransitionOption(uid, text2));
+                    cityOption = cityMatch.Value.Trim();
+                    section = section.Remove(cityMatch.Index, cityMatch.Length).Insert(cityMatch.Index, BuildZoneTransitionOption(uid, customKey));
                 }
                 else
                 {
                     // With no city option to replace, the transition is appended at the end of the
                     // main section, and the blank line keeps the following section header
                     // separated.
-                    text = text.TrimEnd(Array.Empty<char>()) + "\n" + BuildZoneTransitionOption(uid, text2) + "\n\n";
+                    section = section.TrimEnd() + "\n" + BuildZoneTransitionOption(uid, customKey) + "\n\n";
                 }
                 // The section is spliced back at its original index so everything before and after
                 // it keeps its byte positions and content.
-                content = content.Remove(match.Index, match.Length).Insert(match.Index, text);
+                content = content.Remove(match.Index, match.Length).Insert(match.Index, section);
             }
-            string pattern3 = "^\\[" + Regex.Escape(text3) + "\\]\\s*\\r?\\n.*?(?=^\\[|\\z)";
-            Match match4 = Regex.Match(content, pattern3, RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline);
-            string text5 = BuildPrivateZoneTeleportOption(text2, zonePosition);
-            if (!match4.Success)
+            string teleportPattern = "^\\[" + Regex.Escape(teleportUid) + "\\]\\s*\\r?\\n.*?(?=^\\[|\\z)";
+            Match teleportMatch = Regex.Match(content, teleportPattern, RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline);
+            string zoneOption = BuildPrivateZoneTeleportOption(customKey, zonePosition);
+            if (!teleportMatch.Success)
             {
                 // The teleport section is missing, so a fresh one is appended, carrying the city
                 // option found or the default one.
-                return content.TrimEnd(Array.Empty<char>()) + "\n\n" + BuildZoneTeleportSection(uid, text2, zonePosition, text4);
+                return content.TrimEnd() + "\n\n" + BuildZoneTeleportSection(uid, customKey, zonePosition, cityOption);
             }
-            string text6 = match4.Value;
+            string teleportSection = teleportMatch.Value;
             // Only the line starting with this exact private-zone option text is replaced, so
             // editing that text in a file makes the next update insert a new line instead of
             // overwriting.
-            Match match5 = Regex.Match(text6, "(?im)^Text:\\s*Отправь меня в мои владения!.*$");
-            if (match5.Success)
+            Match zoneOptionMatch = Regex.Match(teleportSection, "(?im)^Text:\\s*Отправь меня в мои владения!.*$");
+            if (zoneOptionMatch.Success)
             {
-                text6 = text6.Remove(match5.Index, match5.Length).Insert(match5.Index, text5);
+                teleportSection = teleportSection.Remove(zoneOptionMatch.Index, zoneOptionMatch.Length).Insert(zoneOptionMatch.Index, zoneOption);
             }
             else
             {
-                Match match6 = Regex.Match(text6, "(?im)^Text:\\s*Назад\\s*\\|.*$");
+                Match backMatch = Regex.Match(teleportSection, "(?im)^Text:\\s*Назад\\s*\\|.*$");
                 // The new option goes right before the "Назад" line so "back" stays last; without
                 // one it goes after the section's last non-whitespace character.
-                int num = (match6.Success ? match6.Index : text6.TrimEnd(Array.Empty<char>()).Length);
-                text6 = text6.Insert(num, text5 + "\n");
+                int insertAt = backMatch.Success ? backMatch.Index : teleportSection.TrimEnd().Length;
+                teleportSection = teleportSection.Insert(insertAt, zoneOption + "\n");
             }
-            return content.Remove(match4.Index, match4.Length).Insert(match4.Index, text6);
+            return content.Remove(teleportMatch.Index, teleportMatch.Length).Insert(teleportMatch.Index, teleportSection);
         }
 
         private static string ReadDialogueCustomKey(string section, string fallback)
@@ -326,10 +326,10 @@ public partial class ValhallaServerShop : BaseUnityPlugin
         {
             // Invariant culture keeps a dot as the decimal mark, since a comma would be read as
             // another argument separator in the command. Example: 12.3456 becomes "12.35".
-            string text = position.x.ToString("0.##", CultureInfo.InvariantCulture);
-            string text2 = position.y.ToString("0.##", CultureInfo.InvariantCulture);
-            string text3 = position.z.ToString("0.##", CultureInfo.InvariantCulture);
-            return "Text: Отправь меня в мои владения! | Condition: CustomValueMore, " + customKey + ", 1 | Command: Teleport, " + text + ", " + text2 + ", " + text3 + " | AlwaysVisible: true | Color: 255, 128, 0 | Icon: map";
+            string x = position.x.ToString("0.##", CultureInfo.InvariantCulture);
+            string y = position.y.ToString("0.##", CultureInfo.InvariantCulture);
+            string z = position.z.ToString("0.##", CultureInfo.InvariantCulture);
+            return "Text: Отправь меня в мои владения! | Condition: CustomValueMore, " + customKey + ", 1 | Command: Teleport, " + x + ", " + y + ", " + z + " | AlwaysVisible: true | Color: 255, 128, 0 | Icon: map";
         }
 
         private static string BuildZoneTeleportSection(string uid, string customKey, Vector3 position, string cityOption)
@@ -339,37 +339,37 @@ public partial class ValhallaServerShop : BaseUnityPlugin
 
         private static string ReadDialogueGreeting(ZDO npc)
         {
-            string text = SanitizeDialogueUid(npc.GetString("ValhallaPrivateNpcDialogueUid", npc.GetString("KGnpcDialogue", "")));
-            string path = ResolveDialogueFilePath(npc.GetString("ValhallaPrivateNpcDialogueFile", ""), text);
-            if (string.IsNullOrWhiteSpace(text) || string.IsNullOrWhiteSpace(path) || !File.Exists(path))
+            string uid = SanitizeDialogueUid(npc.GetString(KeyDialogueUid, npc.GetString("KGnpcDialogue", "")));
+            string path = ResolveDialogueFilePath(npc.GetString(KeyDialogueFile, ""), uid);
+            if (string.IsNullOrWhiteSpace(uid) || string.IsNullOrWhiteSpace(path) || !File.Exists(path))
             {
                 return "";
             }
             try
             {
                 // The greeting is the single line directly after the section header.
-                Match match = Regex.Match(File.ReadAllText(path), "(?m)^[ \\t]*\\[" + Regex.Escape(text) + "\\][ \\t]*\\r?\\n([^\\r\\n]*)", RegexOptions.IgnoreCase);
+                Match match = Regex.Match(File.ReadAllText(path), "(?m)^[ \\t]*\\[" + Regex.Escape(uid) + "\\][ \\t]*\\r?\\n([^\\r\\n]*)", RegexOptions.IgnoreCase);
                 return match.Success ? match.Groups[1].Value.Trim() : "";
             }
             catch (Exception ex)
             {
-                Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Не удалось прочитать приветствие NPC: npc={npc.m_uid}, uid={text}, файл={path}, ошибка={ex.Message}");
+                Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Не удалось прочитать приветствие NPC: npc={npc.m_uid}, uid={uid}, файл={path}, ошибка={ex.Message}");
                 return "";
             }
         }
 
         private static bool TryUpdateDialogueGreeting(ZDO npc, string greeting, out string file)
         {
-            string text = SanitizeDialogueUid(npc.GetString("ValhallaPrivateNpcDialogueUid", npc.GetString("KGnpcDialogue", "")));
-            file = ResolveDialogueFilePath(npc.GetString("ValhallaPrivateNpcDialogueFile", ""), text);
-            if (string.IsNullOrWhiteSpace(text) || string.IsNullOrWhiteSpace(file) || !File.Exists(file))
+            string uid = SanitizeDialogueUid(npc.GetString(KeyDialogueUid, npc.GetString("KGnpcDialogue", "")));
+            file = ResolveDialogueFilePath(npc.GetString(KeyDialogueFile, ""), uid);
+            if (string.IsNullOrWhiteSpace(uid) || string.IsNullOrWhiteSpace(file) || !File.Exists(file))
             {
                 return false;
             }
             try
             {
-                string text2 = File.ReadAllText(file);
-                Match match = Regex.Match(text2, "(?m)(^[ \\t]*\\[" + Regex.Escape(text) + "\\][ \\t]*\\r?\\n)([^\\r\\n]*)", RegexOptions.IgnoreCase);
+                string content = File.ReadAllText(file);
+                Match match = Regex.Match(content, "(?m)(^[ \\t]*\\[" + Regex.Escape(uid) + "\\][ \\t]*\\r?\\n)([^\\r\\n]*)", RegexOptions.IgnoreCase);
                 if (!match.Success)
                 {
                     return false;
@@ -377,18 +377,18 @@ public partial class ValhallaServerShop : BaseUnityPlugin
                 // Only the greeting line (group 2) is replaced; the header in group 1 stays
                 // intact. Passing greetings through the greeting sanitizer first keeps this to one
                 // line.
-                string text3 = text2.Remove(match.Groups[2].Index, match.Groups[2].Length).Insert(match.Groups[2].Index, greeting);
-                if (text3 != text2)
+                string updated = content.Remove(match.Groups[2].Index, match.Groups[2].Length).Insert(match.Groups[2].Index, greeting);
+                if (updated != content)
                 {
-                    File.WriteAllText(file, text3, new UTF8Encoding(false));
+                    File.WriteAllText(file, updated, new UTF8Encoding(false));
                 }
                 // Returns true even if the text was unchanged, since the greeting already matches.
-                npc.Set("ValhallaPrivateNpcDialogueFile", file);
+                npc.Set(KeyDialogueFile, file);
                 return true;
             }
             catch (Exception ex)
             {
-                Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Не удалось обновить приветствие NPC: npc={npc.m_uid}, uid={text}, файл={file}, ошибка={ex.Message}");
+                Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Не удалось обновить приветствие NPC: npc={npc.m_uid}, uid={uid}, файл={file}, ошибка={ex.Message}");
                 return false;
             }
         }
@@ -416,33 +416,30 @@ public partial class ValhallaServerShop : BaseUnityPlugin
 
         private static void UpdateGeneratedDialoguePassword(ZDO npc, string password)
         {
-            string text = npc.GetString("ValhallaPrivateNpcDialogueFile", "");
-            string text2 = SanitizeDialogueUid(npc.GetString("ValhallaPrivateNpcDialogueUid", npc.GetString("KGnpcDialogue", "")));
-            if (string.IsNullOrWhiteSpace(text) || string.IsNullOrWhiteSpace(text2) || !File.Exists(text))
+            string file = npc.GetString(KeyDialogueFile, "");
+            string uid = SanitizeDialogueUid(npc.GetString(KeyDialogueUid, npc.GetString("KGnpcDialogue", "")));
+            if (string.IsNullOrWhiteSpace(file) || string.IsNullOrWhiteSpace(uid) || !File.Exists(file))
             {
                 return;
             }
-            string text3 = File.ReadAllText(text);
-            string text4 = Regex.Escape(text2);
+            string content = File.ReadAllText(file);
+            string escapedUid = Regex.Escape(uid);
             string safePassword = SanitizeDialogueCommandValue(password);
             // Only the EnterPassword command pointing at this uid's access and noaccess sections
             // is changed; group 1 keeps the prompt and group 2 keeps the targets. Unlike other
             // updates, this reads only the stored file path, without resolving a fallback.
-            string text5 = "(Command:\\s*EnterPassword\\s*,\\s*[^,|]*,\\s*)[^,|]*(\\s*,\\s*" + text4 + "_access\\s*,\\s*" + text4 + "_noaccess)";
-            string text6 = Regex.Replace(text3, text5, delegate(Match match)
-            {
-                return match.Groups[1].Value + safePassword + match.Groups[2].Value;
-            }, RegexOptions.IgnoreCase);
+            string pattern = "(Command:\\s*EnterPassword\\s*,\\s*[^,|]*,\\s*)[^,|]*(\\s*,\\s*" + escapedUid + "_access\\s*,\\s*" + escapedUid + "_noaccess)";
+            string updated = Regex.Replace(content, pattern, match => match.Groups[1].Value + safePassword + match.Groups[2].Value, RegexOptions.IgnoreCase);
             // No change means no match, or the password was already the same; both cases skip the
             // write and reload.
-            if (text6 == text3)
+            if (updated == content)
             {
-                Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Не найдено место для замены пароля в диалоге: uid={text2}, файл={text}");
+                Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Не найдено место для замены пароля в диалоге: uid={uid}, файл={file}");
                 return;
             }
-            File.WriteAllText(text, text6, new UTF8Encoding(false));
+            File.WriteAllText(file, updated, new UTF8Encoding(false));
             ReloadMarketplaceDialogues();
-            Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Пароль в файле диалога обновлен: uid={text2}, файл={text}");
+            Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Пароль в файле диалога обновлен: uid={uid}, файл={file}");
         }
 
         private static void ReloadMarketplaceDialogues()
@@ -452,7 +449,7 @@ public partial class ValhallaServerShop : BaseUnityPlugin
                 // Marketplace's internal loader is called by reflection; if the type or method is
                 // absent the call is skipped, yet the success line is still logged.
                 MethodInfo method = Type.GetType("Marketplace.Modules.Dialogues.Dialogues_Main_Server, kg.Marketplace")?.GetMethod("ReadDialoguesData", BindingFlags.Static | BindingFlags.NonPublic);
-                if (!(method == null))
+                if (method != null)
                 {
                     method.Invoke(null, null);
                 }
@@ -466,8 +463,8 @@ public partial class ValhallaServerShop : BaseUnityPlugin
 
         private static string GetGeneratedDialogueFolder()
         {
-            string text = SanitizePathSegment(_dialogueSubfolder?.Value ?? "RendavoPrivateNpc");
-            return Path.Combine(Paths.ConfigPath, "Marketplace", "Configs", "Dialogues", text);
+            string subfolder = SanitizePathSegment(_dialogueSubfolder?.Value ?? "RendavoPrivateNpc");
+            return Path.Combine(Paths.ConfigPath, "Marketplace", "Configs", "Dialogues", subfolder);
         }
 
         private static string GetDefaultTemplateFilePath()
@@ -481,10 +478,10 @@ public partial class ValhallaServerShop : BaseUnityPlugin
             {
                 return false;
             }
-            string text = path.Replace('\\', '/').Trim();
+            string normalized = path.Replace('\\', '/').Trim();
             // Recognises earlier default template locations by suffix, with separators normalized
             // so Windows paths match too.
-            return text.EndsWith("/Valhalla_Server_Shop/PrivateNpcTemplates/buffer.template", StringComparison.OrdinalIgnoreCase) || text.EndsWith("/Marketplace/Configs/Dialogues/buffer.template", StringComparison.OrdinalIgnoreCase);
+            return normalized.EndsWith("/Valhalla_Server_Shop/PrivateNpcTemplates/buffer.template", StringComparison.OrdinalIgnoreCase) || normalized.EndsWith("/Marketplace/Configs/Dialogues/buffer.template", StringComparison.OrdinalIgnoreCase);
         }
 
         private static void EnsureDialogueTemplateFile()
@@ -518,18 +515,18 @@ public partial class ValhallaServerShop : BaseUnityPlugin
                 {
                     return;
                 }
-                string text = File.ReadAllText(dialogueTemplateFilePath);
+                string content = File.ReadAllText(dialogueTemplateFilePath);
                 // Replaces only exact English comment lines and flips buff and heal options to
                 // AlwaysVisible false; a file edited elsewhere is left as it is, and rerunning
                 // changes nothing.
-                string text2 = text.Replace("# Available placeholders:", "# Доступные подстановки:").Replace("# Owner: {{owner}}", "# Владелец SteamID: {{owner}}").Replace("# Player: {{player_name}}", "# Игрок: {{player_name}}")
+                string translated = content.Replace("# Available placeholders:", "# Доступные подстановки:").Replace("# Owner: {{owner}}", "# Владелец SteamID: {{owner}}").Replace("# Player: {{player_name}}", "# Игрок: {{player_name}}")
                     .Replace("# Generated: {{generated_at}}", "# Создано: {{generated_at}}")
                     .Replace("# You can edit this file manually. Keep section names [{{uid}}], [{{access_uid}}], [{{noaccess_uid}}] if this NPC already uses them.", "# Этот шаблон можно редактировать вручную. Если NPC уже создан, не меняйте имена секций [{{uid}}], [{{access_uid}}], [{{noaccess_uid}}].")
                     .Replace("Icon: buff | AlwaysVisible: true |", "Icon: buff | AlwaysVisible: false |")
                     .Replace("Icon: heal | AlwaysVisible: true |", "Icon: heal | AlwaysVisible: false |");
-                if (!(text2 == text))
+                if (translated != content)
                 {
-                    File.WriteAllText(dialogueTemplateFilePath, text2, new UTF8Encoding(false));
+                    File.WriteAllText(dialogueTemplateFilePath, translated, new UTF8Encoding(false));
                     Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [PrivateNpc] Комментарии шаблона диалога переведены: {dialogueTemplateFilePath}");
                 }
             }
@@ -550,13 +547,13 @@ public partial class ValhallaServerShop : BaseUnityPlugin
                 }
                 if (File.Exists(dialogueTemplateFilePath))
                 {
-                    string text = File.ReadAllText(dialogueTemplateFilePath);
-                    if (!string.IsNullOrWhiteSpace(text))
+                    string template = File.ReadAllText(dialogueTemplateFilePath);
+                    if (!string.IsNullOrWhiteSpace(template))
                     {
                         // The trailing whitespace is normalized to one newline so appended
                         // sections line up; an empty or whitespace-only template falls back to the
                         // built-in one.
-                        return text.TrimEnd(Array.Empty<char>()) + "\n";
+                        return template.TrimEnd() + "\n";
                     }
                 }
             }
@@ -589,37 +586,37 @@ public partial class ValhallaServerShop : BaseUnityPlugin
 
         private static string CreateDialogueBaseUid(string playerName)
         {
-            string text = SanitizeDialogueUidPart(playerName);
-            if (string.IsNullOrWhiteSpace(text))
+            string baseUid = SanitizeDialogueUidPart(playerName);
+            if (string.IsNullOrWhiteSpace(baseUid))
             {
-                text = "Player";
+                baseUid = "Player";
             }
-            return CapitalizeFirst(text);
+            return CapitalizeFirst(baseUid);
         }
 
         private static string CreateAvailableDialogueUid(string baseUid)
         {
             string generatedDialogueFilePath = GetGeneratedDialogueFilePath(baseUid);
-            HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            HashSet<string> taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             if (File.Exists(generatedDialogueFilePath))
             {
                 // Every section header already in the shared file counts as taken, so a new uid
                 // never collides with an existing section, including access and teleport sections.
-                foreach (Match item in Regex.Matches(File.ReadAllText(generatedDialogueFilePath), "^\\s*\\[([^\\]]+)\\]", RegexOptions.Multiline))
+                foreach (Match headerMatch in Regex.Matches(File.ReadAllText(generatedDialogueFilePath), "^\\s*\\[([^\\]]+)\\]", RegexOptions.Multiline))
                 {
-                    hashSet.Add(item.Groups[1].Value.Trim());
+                    taken.Add(headerMatch.Groups[1].Value.Trim());
                 }
             }
             // Placements not yet written are counted too, so two pending placements for one player
             // do not get the same uid.
-            foreach (PendingPlacement value in PendingPlacements.Values)
+            foreach (PendingPlacement pending in PendingPlacements.Values)
             {
-                if (string.Equals(value.DialogueFileBaseUid, baseUid, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(pending.DialogueFileBaseUid, baseUid, StringComparison.OrdinalIgnoreCase))
                 {
-                    hashSet.Add(value.DialogueUid);
+                    taken.Add(pending.DialogueUid);
                 }
             }
-            if (!hashSet.Contains(baseUid))
+            if (!taken.Contains(baseUid))
             {
                 return baseUid;
             }
@@ -627,10 +624,10 @@ public partial class ValhallaServerShop : BaseUnityPlugin
             // timestamp suffix is used.
             for (int i = 2; i < 10000; i++)
             {
-                string text = $"{baseUid}_{i}";
-                if (!hashSet.Contains(text))
+                string candidate = $"{baseUid}_{i}";
+                if (!taken.Contains(candidate))
                 {
-                    return text;
+                    return candidate;
                 }
             }
             return $"{baseUid}_{DateTime.UtcNow.Ticks}";
@@ -655,27 +652,27 @@ public partial class ValhallaServerShop : BaseUnityPlugin
 
         private static string CreateCustomValueKey(string playerName, string fallback)
         {
-            string text = SanitizeDialogueUidPart(playerName);
-            if (string.IsNullOrWhiteSpace(text))
+            string key = SanitizeDialogueUidPart(playerName);
+            if (string.IsNullOrWhiteSpace(key))
             {
-                text = SanitizeDialogueUid(fallback);
+                key = SanitizeDialogueUid(fallback);
             }
-            if (string.IsNullOrWhiteSpace(text))
+            if (string.IsNullOrWhiteSpace(key))
             {
                 return "";
             }
-            return CapitalizeFirst(text);
+            return CapitalizeFirst(key);
         }
 
         private static string SanitizeDialogueUid(string value)
         {
-            string text = SanitizeDialogueUidPart(value);
+            string uid = SanitizeDialogueUidPart(value);
             // Uids are limited to 64 characters; trailing separators left by the cut are stripped.
-            if (text.Length > 64)
+            if (uid.Length > 64)
             {
-                return text.Substring(0, 64).Trim('_', '-');
+                return uid.Substring(0, 64).Trim('_', '-');
             }
-            return text;
+            return uid;
         }
 
         private static string CapitalizeFirst(string value)
@@ -714,14 +711,14 @@ public partial class ValhallaServerShop : BaseUnityPlugin
                     stringBuilder.Append('_');
                 }
             }
-            string text = Regex.Replace(stringBuilder.ToString(), "_{2,}", "_").Trim('_', '-');
+            string part = Regex.Replace(stringBuilder.ToString(), "_{2,}", "_").Trim('_', '-');
             // Parts are limited to 48 characters, leaving room for suffixes such as "_noaccess"
             // within the 64 limit.
-            if (text.Length > 48)
+            if (part.Length > 48)
             {
-                return text.Substring(0, 48).Trim('_', '-');
+                return part.Substring(0, 48).Trim('_', '-');
             }
-            return text;
+            return part;
         }
     }
 }
