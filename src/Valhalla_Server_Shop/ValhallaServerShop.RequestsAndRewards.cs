@@ -160,10 +160,10 @@ namespace Valhalla_Server_Shop
 
                                 foreach (var it in itemsList)
                                 {
-                                    var rn = TryActions(it.Player, it.Item, it.Count, true);
-                                    if (!rn.Success) allSuccess = false;
-                                    if (rn.ShouldSendMessage && (rn.ActionType == "Give" || rn.ActionType == "Spawn"))
-                                        actionResults.Add(rn);
+                                    var actionResult = TryActions(it.Player, it.Item, it.Count, true);
+                                    if (!actionResult.Success) allSuccess = false;
+                                    if (actionResult.ShouldSendMessage && (actionResult.ActionType == "Give" || actionResult.ActionType == "Spawn"))
+                                        actionResults.Add(actionResult);
                                 }
 
                                 if (actionResults.Count > 0)
@@ -178,17 +178,17 @@ namespace Valhalla_Server_Shop
                                 }
 
                                 response = allSuccess ? "True" : "False";
-                                var rs = Encoding.UTF8.GetBytes(response);
-                                await stream.WriteAsync(rs, 0, rs.Length).ConfigureAwait(false);
+                                var responseBytes = Encoding.UTF8.GetBytes(response);
+                                await stream.WriteAsync(responseBytes, 0, responseBytes.Length).ConfigureAwait(false);
                                 Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} {response}");
                                 Write("---------------------------------------");
                                 processed = true;
                             }
                         }
                     }
-                    catch (Exception csvEx)
+                    catch (Exception jsonEx)
                     {
-                        Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [HandleClient] JSON parse error: {csvEx.Message}");
+                        Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [HandleClient] JSON parse error: {jsonEx.Message}");
                     }
 
                     if (!processed)
@@ -198,10 +198,10 @@ namespace Valhalla_Server_Shop
                     {
                         try
                         {
-                            int rn = int.Parse(parts[3].Trim());
+                            int repeat = int.Parse(parts[3].Trim());
                             var allSuccess = true;
                             var actionResults = new List<ActionResult>();
-                            for (var i = 0; i < rn; i++)
+                            for (var i = 0; i < repeat; i++)
                             {
                                 var action = TryActions(parts[0].Trim(), parts[1].Trim(), int.Parse(parts[2].Trim()), true);
                                 if (!action.Success) allSuccess = false;
@@ -247,9 +247,7 @@ namespace Valhalla_Server_Shop
                             var items = JsonConvert.DeserializeObject<Items>(data);
                             if (items != null)
                             {
-                                var result = TryActions(items.Player, items.Item, items.Count, true);
-                                var success = result.Success;
-                                response = success ? "True" : "False";
+                                response = TryActions(items.Player, items.Item, items.Count, true).Success ? "True" : "False";
                                 var responseBytes = Encoding.UTF8.GetBytes(response);
                                 await stream.WriteAsync(responseBytes, 0, responseBytes.Length).ConfigureAwait(false);
                                 Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} {response}");
@@ -339,10 +337,10 @@ namespace Valhalla_Server_Shop
 
             if (!string.IsNullOrWhiteSpace(steamId))
             {
-                var pathFound = (BepInEx.Paths.ConfigPath) + Path.DirectorySeparatorChar + "Battlepass" + Path.DirectorySeparatorChar + "Battlepass.cfg";
-                if (!File.Exists(pathFound)) { Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [BattlePass] Config file not found"); return false; }
+                var configPath = (BepInEx.Paths.ConfigPath) + Path.DirectorySeparatorChar + "Battlepass" + Path.DirectorySeparatorChar + "Battlepass.cfg";
+                if (!File.Exists(configPath)) { Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [BattlePass] Config file not found"); return false; }
 
-                var lines = File.ReadAllLines(pathFound);
+                var lines = File.ReadAllLines(configPath);
                 bool found = false;
 
                 for (int i = 0; i < lines.Length; i++)
@@ -384,7 +382,7 @@ namespace Valhalla_Server_Shop
 
                 if (found)
                 {
-                    File.WriteAllLines(pathFound, lines);
+                    File.WriteAllLines(configPath, lines);
                     Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [BattlePass] Added SteamID {steamId} to BattlePass list");
                     return true;
             }
@@ -411,10 +409,10 @@ namespace Valhalla_Server_Shop
 
             if (!string.IsNullOrWhiteSpace(steamId))
             {
-                var pathFound = (BepInEx.Paths.ConfigPath) + Path.DirectorySeparatorChar + "Marketplace" + Path.DirectorySeparatorChar + "MarketPlace.cfg";
-                if (!File.Exists(pathFound)) { Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [VipPlayer] Config file not found"); return false; }
+                var configPath = (BepInEx.Paths.ConfigPath) + Path.DirectorySeparatorChar + "Marketplace" + Path.DirectorySeparatorChar + "MarketPlace.cfg";
+                if (!File.Exists(configPath)) { Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [VipPlayer] Config file not found"); return false; }
 
-                var lines = File.ReadAllLines(pathFound);
+                var lines = File.ReadAllLines(configPath);
                 bool found = false;
 
                 for (int i = 0; i < lines.Length; i++)
@@ -457,7 +455,7 @@ namespace Valhalla_Server_Shop
 
                 if (found)
                 {
-                    File.WriteAllLines(pathFound, lines);
+                    File.WriteAllLines(configPath, lines);
                     Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [VipPlayer] Added SteamID {steamId} to VIP list");
                     if (!AddOrUpdatePlayerTag(steamId))
                     {
@@ -480,25 +478,25 @@ namespace Valhalla_Server_Shop
 
     private static bool AddOrUpdatePlayerTag(string steamId)
     {
-        var pathFound = (BepInEx.Paths.ConfigPath) + Path.DirectorySeparatorChar + "Marketplace" + Path.DirectorySeparatorChar + "PlayerTags" + Path.DirectorySeparatorChar + "PlayerTags.cfg";
+        var configPath = (BepInEx.Paths.ConfigPath) + Path.DirectorySeparatorChar + "Marketplace" + Path.DirectorySeparatorChar + "PlayerTags" + Path.DirectorySeparatorChar + "PlayerTags.cfg";
         var line = steamId + " : " + VipPlayerTag;
 
         try
         {
-            var directory = Path.GetDirectoryName(pathFound);
+            var directory = Path.GetDirectoryName(configPath);
             if (!string.IsNullOrWhiteSpace(directory))
             {
                 Directory.CreateDirectory(directory);
             }
 
-            if (!File.Exists(pathFound))
+            if (!File.Exists(configPath))
             {
-                File.WriteAllLines(pathFound, new[] { line });
+                File.WriteAllLines(configPath, new[] { line });
                 Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [VipPlayer] Created PlayerTags config and added tag for SteamID {steamId}");
                 return true;
             }
 
-            var lines = File.ReadAllLines(pathFound);
+            var lines = File.ReadAllLines(configPath);
             for (int i = 0; i < lines.Length; i++)
             {
                 var trimmed = lines[i].Trim();
@@ -508,13 +506,13 @@ namespace Valhalla_Server_Shop
                     if (lines[i] == line) return false;
 
                     lines[i] = line;
-                    File.WriteAllLines(pathFound, lines);
+                    File.WriteAllLines(configPath, lines);
                     Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [VipPlayer] Updated PlayerTags tag for SteamID {steamId}");
                     return true;
                 }
             }
 
-            File.AppendAllLines(pathFound, new[] { line });
+            File.AppendAllLines(configPath, new[] { line });
             Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [VipPlayer] Added PlayerTags tag for SteamID {steamId}");
             return true;
         }

@@ -26,10 +26,10 @@ namespace Valhalla_Server_Shop
 
         /// <summary>
         /// Drops count items of an ObjectDB prefab at the player's character, in stacks of the
-        /// item's stack size, each of quality num. False when the prefab is no item or the player
+        /// item's stack size, each of that quality level. False when the prefab is no item or the player
         /// is not online.
         /// </summary>
-        private static bool Give(string player, string prefab, int count, int num, bool showMessage)
+        private static bool Give(string player, string prefab, int count, int level, bool showMessage)
         {
             string name = StorePrefabName(prefab);
             var item = ObjectDB.instance?.m_items.FirstOrDefault(x => x != null && x.GetComponent<ItemDrop>() != null && string.Equals(x.name, name, StringComparison.OrdinalIgnoreCase));
@@ -42,18 +42,18 @@ namespace Valhalla_Server_Shop
             {
                 var drop = ZDOMan.instance.CreateNewZDO(character.m_position + Vector3.up, item.name.GetStableHashCode());
                 drop.Set(ZDOVars.s_stack, Math.Min(left, stackSize));
-                drop.Set(ZDOVars.s_quality, num);
+                drop.Set(ZDOVars.s_quality, level);
                 ZDOMan.instance.ForceSendZDO(drop.m_uid);
             }
-            Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [Give] {count} x {item.name} (quality {num}) to {player}");
+            Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [Give] {count} x {item.name} (quality {level}) to {player}");
             return true;
         }
 
         /// <summary>
-        /// Spawns count creatures of a ZNetScene prefab at the player's character, each of level
-        /// num. False when the prefab is no creature or the player is not online.
+        /// Spawns count creatures of a ZNetScene prefab at the player's character, each of the
+        /// given level. False when the prefab is no creature or the player is not online.
         /// </summary>
-        private static bool Spawn(string player, string prefab, int count, int num, bool showMessage)
+        private static bool Spawn(string player, string prefab, int count, int level, bool showMessage)
         {
             var creature = ZNetScene.instance?.GetPrefab(StorePrefabName(prefab));
             if (creature == null || creature.GetComponent<Character>() == null) return false;
@@ -63,10 +63,10 @@ namespace Valhalla_Server_Shop
             for (int i = 0; i < count; i++)
             {
                 var spawned = ZDOMan.instance.CreateNewZDO(character.m_position + Vector3.forward * 2f, creature.name.GetStableHashCode());
-                spawned.Set(ZDOVars.s_level, num);
+                spawned.Set(ZDOVars.s_level, level);
                 ZDOMan.instance.ForceSendZDO(spawned.m_uid);
             }
-            Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [Spawn] {count} x {creature.name} (level {num}) at {player}");
+            Write($"{DateTime.Now:dd/MM/yyyy HH:mm:ss} [Spawn] {count} x {creature.name} (level {level}) at {player}");
             return true;
         }
 

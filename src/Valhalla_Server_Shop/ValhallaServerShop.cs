@@ -68,23 +68,23 @@ namespace Valhalla_Server_Shop
 
         private static ActionResult TryActions(string player, string prefab, int count, bool showMessage = true)
         {
-            int num = 1;
-            string text = prefab;
+            int level = 1;
+            string itemName = prefab;
             if (prefab.Contains(":"))
             {
-                string[] array = prefab.Split(':');
-                if (array.Length >= 2 && int.TryParse(array[array.Length - 1], out int result))
+                string[] parts = prefab.Split(':');
+                if (parts.Length >= 2 && int.TryParse(parts[parts.Length - 1], out int parsedLevel))
                 {
-                    text = string.Join(":", array.Take(array.Length - 1));
-                    num = result;
+                    itemName = string.Join(":", parts.Take(parts.Length - 1));
+                    level = parsedLevel;
                 }
             }
 
             ActionResult actionResult = new ActionResult { Player = player };
 
-            if (PrivateNpcShop.IsPrivateNpcPurchase(text))
+            if (PrivateNpcShop.IsPrivateNpcPurchase(itemName))
             {
-                actionResult.Success = PrivateNpcShop.TryBuyPrivateNpc(player, text, count);
+                actionResult.Success = PrivateNpcShop.TryBuyPrivateNpc(player, itemName, count);
                 actionResult.ShouldSendMessage = false;
                 actionResult.ActionType = "PrivateNpc";
                 return actionResult;
@@ -95,13 +95,13 @@ namespace Valhalla_Server_Shop
                 return TryActionsOnMainThread(player, prefab, count, showMessage);
             }
 
-            if (Give(player, text, count, num, showMessage))
+            if (Give(player, itemName, count, level, showMessage))
             {
                 actionResult.Success = true;
                 actionResult.ShouldSendMessage = showMessage;
                 actionResult.ActionType = "Give";
             }
-            else if (Spawn(player, text, count, num, showMessage))
+            else if (Spawn(player, itemName, count, level, showMessage))
             {
                 actionResult.Success = true;
                 actionResult.ShouldSendMessage = showMessage;
