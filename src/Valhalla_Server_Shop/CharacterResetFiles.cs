@@ -14,7 +14,7 @@ namespace Valhalla_Server_Shop
         /// Accepts only a 17-digit all-digit SteamID64 string starting with 7656119. Null or any
         /// other length fails.
         /// </summary>
-        public static bool Owner(string value) => value != null && value.Length == 17 && value.StartsWith("7656119", StringComparison.Ordinal) && value.All(char.IsDigit);
+        public static bool IsOwnerSteamId(string value) => value != null && value.Length == 17 && value.StartsWith("7656119", StringComparison.Ordinal) && value.All(char.IsDigit);
 
         private static string Hash(byte[] bytes)
         {
@@ -29,7 +29,7 @@ namespace Valhalla_Server_Shop
         /// Walks from the full path up to the root and throws if any existing part is a reparse
         /// point (link or junction). Parts that do not exist yet are skipped.
         /// </summary>
-        private static void Safe(string path)
+        private static void RefuseLinks(string path)
         {
             var current = Path.GetFullPath(path);
             while (!string.IsNullOrEmpty(current))
@@ -49,7 +49,7 @@ namespace Valhalla_Server_Shop
         /// </summary>
         private static string FileHash(string path)
         {
-            Safe(path); if (!File.Exists(path)) return "";
+            RefuseLinks(path); if (!File.Exists(path)) return "";
             var info = new FileInfo(path); if (info.Length < 1 || info.Length > 16777216) throw new IOException("Unsupported character size.");
             return Hash(File.ReadAllBytes(path));
         }
@@ -62,7 +62,7 @@ namespace Valhalla_Server_Shop
 
         public static Character[] List(string root)
         {
-            Safe(root);
+            RefuseLinks(root);
             // At most 5000 files are read.
             return Directory.EnumerateFiles(root, "Steam_*.fch", SearchOption.TopDirectoryOnly).Take(5000).Select(path => {
                 var file = Path.GetFileName(path);
@@ -71,7 +71,7 @@ namespace Valhalla_Server_Shop
                 // and yields the name "Bob".
                 if (file.Length <= 28 || !file.StartsWith("Steam_", StringComparison.Ordinal)) return null;
                 var steam = file.Substring(6, 17);
-                if (!Owner(steam) || file[23] != '_') return null;
+                if (!IsOwnerSteamId(steam) || file[23] != '_') return null;
                 // A save that cannot be hashed (empty, too large, behind a link) is left out of the
                 // list alone, so the other players' saves are still listed.
                 string fingerprint; try { fingerprint = Fingerprint(file, FileHash(path), FileHash(path + ".old")); } catch (IOException) { return null; }
@@ -97,11 +97,11 @@ namespace Valhalla_Server_Shop
         /// </summary>
         public static bool Reset(string root, string archive, long deliveryId, string owner, string key, string fingerprint, DateTime utcNow)
         {
-            if (deliveryId < 1 || !Owner(owner) || key?.Length != 64 || fingerprint?.Length != 64) throw new InvalidOperationException("Invalid reset identity.");
+            if (deliveryId < 1 || !IsOwnerSteamId(owner) || key?.Length != 64 || fingerprint?.Length != 64) throw new InvalidOperationException("Invalid reset identity.");
             // The archive folder must already exist. Only the per-delivery subfolder is created
             // here.
-            Safe(root); Safe(archive); if (!Directory.Exists(archive)) throw new IOException("Protected character archive is not provisioned.");
-            var dir = Path.Combine(archive, deliveryId.ToString(CultureInfo.InvariantCulture)); Safe(dir); Directory.CreateDirectory(dir);
+            RefuseLinks(root); RefuseLinks(archive); if (!Directory.Exists(archive)) throw new IOException("Protected character archive is not provisioned.");
+            var dir = Path.Combine(archive, deliveryId.ToString(CultureInfo.InvariantCulture)); RefuseLinks(dir); Directory.CreateDirectory(dir);
             var receiptPath = Path.Combine(dir, "receipt.json"); Receipt receipt;
             // An existing receipt must match every identity field exactly. A completed one returns
             // without touching any file.
@@ -131,7 +131,7 @@ namespace Valhalla_Server_Shop
             foreach (var pair in pairs)
             {
                 var source = Path.Combine(root, receipt.file + pair.suffix); var target = Path.Combine(dir, receipt.file + pair.suffix); var expected = pair.hash ?? "";
-                Safe(source); Safe(target);
+                RefuseLinks(source); RefuseLinks(target);
                 // A save that was absent at selection must still be absent in both places.
                 if (expected == "") { if (File.Exists(source) || File.Exists(target)) throw new IOException("Unexpected old save appeared."); continue; }
                 // A save still in place must be unchanged, not yet archived, and last written at

@@ -165,8 +165,9 @@ namespace Valhalla_Server_Shop
         {
             // The reset runs only on the main thread. The request must target this server, must
             // not be a gift, must be bought by the player it resets, must pass
-            // CharacterResetFiles.Owner, and must contain exactly one item with a count of 1.
-            if (Thread.CurrentThread.ManagedThreadId != _mainThreadId || request.ServerId != StoreServerId || request.IsGift || request.BuyerSteamId != request.Player || !CharacterResetFiles.Owner(request.Player) || request.Items.Count != 1 || request.Items[0].Count != 1) return false;
+            // CharacterResetFiles.IsOwnerSteamId, and must contain exactly one item with a
+            // count of 1.
+            if (Thread.CurrentThread.ManagedThreadId != _mainThreadId || request.ServerId != StoreServerId || request.IsGift || request.BuyerSteamId != request.Player || !CharacterResetFiles.IsOwnerSteamId(request.Player) || request.Items.Count != 1 || request.Items[0].Count != 1) return false;
             // Refuses the reset while the player might be online. Any peer with no socket or a
             // blank host name also blocks it, because that peer cannot be ruled out. The match is
             // a suffix match on the SteamID in the host name.
