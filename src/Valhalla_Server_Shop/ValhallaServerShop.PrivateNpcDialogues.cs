@@ -86,7 +86,7 @@ public partial class ValhallaServerShop : BaseUnityPlugin
             string playerName = SanitizeDialogueText(placement.PlayerName);
             string npcName = SanitizeDialogueText(placement.Name);
             Vector3 zonePosition;
-            bool hasZone = ValhallaServerShop.TryGetPrivateZonePosition(placement.OwnerId, out zonePosition);
+            bool hasZone = TryGetPrivateZonePosition(placement.OwnerId, out zonePosition);
             // With a known private zone, the main menu gets a transition to a teleport submenu;
             // otherwise it gets the plain city teleport, and the zone section is empty.
             string travelOption = hasZone ? BuildZoneTransitionOption(uid, customKey) : GetDefaultCityTeleportOption(customKey);
@@ -149,7 +149,7 @@ public partial class ValhallaServerShop : BaseUnityPlugin
             }
             foreach (string owner in SplitOwnerIds(npc.GetString(KeyOwner, "")))
             {
-                if (ValhallaServerShop.TryGetPrivateZonePosition(owner, out var position))
+                if (TryGetPrivateZonePosition(owner, out var position))
                 {
                     if (UpdateNpcZoneTeleport(npc, position))
                     {
